@@ -82,7 +82,7 @@ internal sealed class CallModuleHost : IDisposable
             {
                 process.CloseMainWindow();
                 if (!process.WaitForExit(1500))
-                    process.Kill(entireProcessTree: true);
+                    process.Kill();
             }
         }
         catch
@@ -156,7 +156,7 @@ internal sealed class CallModuleHost : IDisposable
     {
         var writer = _writer ?? throw new InvalidOperationException("Call module pipe hazir degil.");
         var json = JsonSerializer.Serialize(message);
-        await writer.WriteLineAsync(json.AsMemory(), ct).ConfigureAwait(false);
+        await writer.WriteLineAsync(json).ConfigureAwait(false);
         await writer.FlushAsync().ConfigureAwait(false);
     }
 

@@ -82,7 +82,7 @@ internal sealed class CallModuleHost : IDisposable
             {
                 processToClose.CloseMainWindow();
                 if (!processToClose.WaitForExit(1500))
-                    processToClose.Kill(entireProcessTree: true);
+                    processToClose.Kill();
             }
         }
         catch { }
@@ -169,7 +169,7 @@ internal sealed class CallModuleHost : IDisposable
     {
         var writer = _writer ?? throw new InvalidOperationException("Call module pipe hazir degil.");
         var json = JsonSerializer.Serialize(message);
-        await writer.WriteLineAsync(json.AsMemory(), ct).ConfigureAwait(false);
+        await writer.WriteLineAsync(json).ConfigureAwait(false);
         await writer.FlushAsync().ConfigureAwait(false);
     }
 
