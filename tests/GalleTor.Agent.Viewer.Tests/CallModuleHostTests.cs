@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using GalleTor.Agent.Viewer;
 using Xunit;
 
 namespace GalleTor.Agent.Viewer.Tests;
