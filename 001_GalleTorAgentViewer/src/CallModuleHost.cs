@@ -10,7 +10,7 @@ internal sealed class CallModuleHost : IDisposable
     private readonly string _exePath;
     private readonly Action<string, string?> _messageHandler;
     private readonly string _pipeName = $"telterel-viewer-call-{Guid.NewGuid():N}";
-    private readonly Task _listenTask;
+    private Task _listenTask;
     private readonly CancellationTokenSource _lifetimeCts = new();
     private readonly object _sync = new();
 
@@ -172,6 +172,7 @@ internal sealed class CallModuleHost : IDisposable
                 PipeOptions.Asynchronous);
 
             await _pipe.WaitForConnectionAsync(_lifetimeCts.Token).ConfigureAwait(false);
+            _closedNotified = 0;
 
             using var reader = new StreamReader(_pipe, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 4096, leaveOpen: true);
             _writer = new StreamWriter(_pipe, new UTF8Encoding(false), bufferSize: 4096, leaveOpen: true)
@@ -209,7 +210,11 @@ internal sealed class CallModuleHost : IDisposable
         }
         finally
         {
+            _writer = null;
+            _pipe?.Dispose();
             NotifyClosed("pipe_closed");
+            if (!_lifetimeCts.IsCancellationRequested)
+                _listenTask = Task.Run(ListenLoopAsync);
         }
     }
 

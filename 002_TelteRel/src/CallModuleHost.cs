@@ -17,7 +17,7 @@ internal sealed class CallModuleHost : IDisposable
     private readonly string _pipeName = $"telterel-call-{Guid.NewGuid():N}";
     private readonly CancellationTokenSource _lifetimeCts = new();
     private readonly object _sync = new();
-    private readonly Task _listenTask;
+    private Task _listenTask;
     private NamedPipeServerStream? _pipe;
     private StreamWriter? _writer;
     private Process? _process;
@@ -185,6 +185,7 @@ internal sealed class CallModuleHost : IDisposable
                 options: PipeOptions.Asynchronous);
 
             await _pipe.WaitForConnectionAsync(_lifetimeCts.Token).ConfigureAwait(false);
+            _closedNotified = 0;
             using var reader = new StreamReader(_pipe, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 4096, leaveOpen: true);
             _writer = new StreamWriter(_pipe, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false), bufferSize: 4096, leaveOpen: true)
             {
@@ -214,7 +215,13 @@ internal sealed class CallModuleHost : IDisposable
         }
         finally
         {
+            _writer = null;
+            lock (_sync)
+                _launchedExternally = false;
+            _pipe?.Dispose();
             NotifyClosed("pipe_closed");
+            if (!_lifetimeCts.IsCancellationRequested)
+                _listenTask = Task.Run(ListenLoopAsync);
         }
     }
 

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Reflection;
 using Xunit;
 
 namespace GalleTor.Agent.Viewer.Tests;
@@ -11,7 +12,7 @@ public sealed class CallModuleHostTests
     private readonly BlockingCollection<string> _messages = new();
 
     [Fact]
-    public async Task ShowsTwiceInOneModuleThenClosesIt()
+    public async Task ShowsTwiceInOneModuleThenClosesItAndStartsAnother()
     {
         using var host = new CallModuleHost(ModulePath, Record);
 
@@ -20,6 +21,14 @@ public sealed class CallModuleHostTests
         await host.ShowAsync("https://example.test/2", "Ikinci", CancellationToken.None);
         Assert.Equal("shown: Ikinci", NextMessage());
 
+        host.Close();
+        Assert.Equal("closed: viewer_close_request", NextMessage());
+        Assert.StartsWith("call_module_closed: ", NextMessage());
+        var module = (Process)typeof(CallModuleHost).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host)!;
+        Assert.True(module.WaitForExit(10000));
+
+        await host.ShowAsync("https://example.test/3", "Yeniden", CancellationToken.None);
+        Assert.Equal("shown: Yeniden", NextMessage());
         host.Close();
         Assert.Equal("closed: viewer_close_request", NextMessage());
         Assert.StartsWith("call_module_closed: ", NextMessage());
@@ -57,9 +66,15 @@ public sealed class CallModuleHostTests
             Assert.Equal("shown: Baslik", NextMessage());
             await host.ShowAsync("https://example.test/telterel", "Ikinci", CancellationToken.None);
             Assert.Equal("shown: Ikinci", NextMessage());
+
+            modules[0].Kill();
+            Assert.StartsWith("call_module_closed: ", NextMessage());
+            await host.ShowAsync("https://example.test/telterel", "Yeniden", CancellationToken.None);
+            Assert.Equal("shown: Yeniden", NextMessage());
         }
 
-        var module = Assert.Single(modules);
+        Assert.Equal(2, modules.Count);
+        var module = modules[1];
         Assert.True(module.WaitForExit(10000));
         var output = module.StandardOutput.ReadToEnd();
         Assert.Contains("url: https://example.test/telterel", output);
