@@ -134,10 +134,8 @@ internal sealed class CallModuleHost : IDisposable
 
     private string BuildArguments(string url, string title)
     {
-        var urlBytes = Encoding.UTF8.GetBytes(url);
-        var titleBytes = Encoding.UTF8.GetBytes(title);
-        var url64 = Convert.ToBase64String(urlBytes);
-        var title64 = Convert.ToBase64String(titleBytes);
+        var url64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(url));
+        var title64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(title));
         return $"--pipe \"{_pipeName}\" --url64 \"{url64}\" --title64 \"{title64}\"";
     }
 
